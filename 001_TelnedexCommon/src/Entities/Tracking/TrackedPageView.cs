@@ -1,0 +1,10 @@
+using Telnedex.Common.Interfaces.Tracking;
+
+namespace Telnedex.Common.Entities.Tracking;
+
+/// <summary>
+/// Model representing a web request.
+/// </summary>
+public sealed class TrackedPageView : TrackedActivityBase
+{
+}
