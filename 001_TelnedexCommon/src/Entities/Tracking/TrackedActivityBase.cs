@@ -27,12 +27,12 @@ public class TrackedActivityBase
 
     public ConsentSnapshot Consent { get; set; }
     public Request Request { get; set; } = new();
-    public BrowserMetrics Browser { get; set; }
+    public Browser Browser { get; set; }
     /// <summary>
     /// Serialized under the JSON name "os" rather than the property name.
     /// </summary>
     [JsonPropertyName("os")]
-    public OsMetrics OperatingSystem { get; set; }
-    public DeviceMetrics Device { get; set; }
+    public OperatingSystem OperatingSystem { get; set; }
+    public Device Device { get; set; }
     public GeographyMetrics Geography { get; set; }
 }

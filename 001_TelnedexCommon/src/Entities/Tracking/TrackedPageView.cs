@@ -1,5 +1,3 @@
-using Telnedex.Common.Interfaces.Tracking;
-
 namespace Telnedex.Common.Entities.Tracking;
 
 /// <summary>
