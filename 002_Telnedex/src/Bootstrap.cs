@@ -121,6 +121,9 @@ public static class Bootstrap
         // CORS runs after routing, so the endpoint's RequireCors policy is applied.
         if (telnedexOptions.UseCorsPolicy)
             app.UseCors();
+
+        // The rate limiter runs after routing and CORS, so the endpoints' CollectApiPolicy applies.
+        app.UseRateLimiter();
         
         var telnedexMemoryCache = app.Services.GetService<TelnedexMemoryCache>();
         if (telnedexMemoryCache == null)
@@ -285,9 +288,9 @@ public static class Bootstrap
                         
                         foreach (var h in context.Request.Headers.ToDictionary(h => h.Key, h => h.Value.ToString()))
                         {
-                            // Keys are stored lowercased. An entry keyed exactly "referer" is not
+                            // Keys are stored lowercased. The Referer header, in any case, is not
                             // copied.
-                            if (h.Key != "referer")
+                            if (!h.Key.Equals("referer", StringComparison.OrdinalIgnoreCase))
                                 payload.Request.Headers.Add(h.Key.ToLower(), h.Value);
                         }
 
@@ -305,8 +308,7 @@ public static class Bootstrap
                         context.RequestServices.GetService<ILoggerFactory>()?.CreateLogger("Telnedex")?.LogWarning("Telnedex => Data collection error: {error}", ex.Message);
                         return Results.BadRequest();
                     }
-                }).Accepts<TrackedActivityBase>("application/json")
-                .Accepts<string>("text/plain")
+                }).Accepts<TrackedActivityBase>("application/json", "text/plain")
                 .Produces(StatusCodes.Status202Accepted)
                 .Produces(StatusCodes.Status204NoContent)
                 .Produces(StatusCodes.Status400BadRequest)

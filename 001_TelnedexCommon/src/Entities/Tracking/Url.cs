@@ -18,10 +18,12 @@ public sealed class Url
 
     private void ProcessUrl()
     {
-        // Null or empty input returns without touching the parsed fields, so they keep earlier
-        // values.
+        // Null or empty input clears the parsed fields, so no part of an earlier URL is kept.
         if (string.IsNullOrEmpty(RawUri))
         {
+            Scheme = Host = Domain = Path = QueryString = null;
+            Port = null;
+            QueryItems = null;
             return;
         }
 
