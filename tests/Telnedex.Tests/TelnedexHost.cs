@@ -10,31 +10,32 @@ using Telnedex.Services;
 namespace Telnedex.Tests;
 
 /// <summary>
-/// Plays the Telnedex API: answers GET /v1/js with Script and records each POST /v1/collect.
+/// Plays the Telnedex API: answers GET /v1/js with a script holding the PropertyId token and records
+/// each POST /v1/collect.
 /// </summary>
 public sealed class RecordingApi : HttpMessageHandler
 {
-    public string Script { get; set; } = "track('/pppppppppppppppppppppp');";
+    private readonly Channel<(HttpRequestMessage Request, string Body)> _collected = Channel.CreateUnbounded<(HttpRequestMessage, string)>();
+
     public HttpStatusCode JsStatus { get; set; } = HttpStatusCode.OK;
     public int JsRequests { get; private set; }
-    public Channel<(HttpRequestMessage Request, string Body)> Collected { get; } = Channel.CreateUnbounded<(HttpRequestMessage, string)>();
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
         if (request.RequestUri!.AbsolutePath == "/v1/js")
         {
             JsRequests++;
-            return new HttpResponseMessage(JsStatus) { Content = new StringContent(Script) };
+            return new HttpResponseMessage(JsStatus) { Content = new StringContent("track('/pppppppppppppppppppppp');") };
         }
 
-        await Collected.Writer.WriteAsync((request, await request.Content!.ReadAsStringAsync(cancellationToken)), cancellationToken);
+        await _collected.Writer.WriteAsync((request, await request.Content!.ReadAsStringAsync(cancellationToken)), cancellationToken);
         return new HttpResponseMessage(HttpStatusCode.Accepted);
     }
 
     public async Task<(HttpRequestMessage Request, string Body)> NextCollectAsync()
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        return await Collected.Reader.ReadAsync(timeout.Token);
+        return await _collected.Reader.ReadAsync(timeout.Token);
     }
 }
 
