@@ -183,13 +183,14 @@ public static class Bootstrap
         app.MapGet(telnedexOptions.PropertyId + ".json", (HttpContext ctx) =>
             {
                 // This is reused when GetJsSource has already stored "json"; otherwise it is built
-                // from the current script.
+                // from the current script, and cached only when that script is the cached one.
                 if (!telnedexMemoryCache.TryGet<string>("json", out var json))
                 {
                     var js = GetJsSource(telnedexMemoryCache, telnedexOptions, telnedexHttpClientService, ctx);
                     json = $"{{ \"{telnedexOptions.PropertyId}.js\": {{ \"Sri\": \"{ComputeSriHash(js)}\" }} }}";
 
-                    telnedexMemoryCache.Set("json", json);
+                    if (telnedexMemoryCache.TryGet<string>("api.js", out _))
+                        telnedexMemoryCache.Set("json", json);
                 }
                 
                 ctx.Response.GetTypedHeaders().CacheControl = new()
@@ -284,7 +285,8 @@ public static class Bootstrap
                         // this request actually carried.
                         payload.Request.Headers = new Dictionary<string, string>();
 
-                        payload.Request.IpAddress = context.Connection.RemoteIpAddress?.MapToIPv4().ToString();
+                        // Only an IPv4 address carried in IPv6 form is mapped back; native IPv6 stays as is.
+                        payload.Request.IpAddress = (context.Connection.RemoteIpAddress is { IsIPv4MappedToIPv6: true } ip ? ip.MapToIPv4() : context.Connection.RemoteIpAddress)?.ToString();
                         
                         foreach (var h in context.Request.Headers.ToDictionary(h => h.Key, h => h.Value.ToString()))
                         {

@@ -42,6 +42,11 @@ public class PackageTests
         var httpClientFactory = host.App.Services.GetRequiredService<IHttpClientFactory>();
         var baseUrl = host.Client.BaseAddress!.ToString();
 
+        // A manifest asked for while the API fails must not keep the warning script's hash.
+        host.Api.JsStatus = HttpStatusCode.InternalServerError;
+        await host.Client.GetStringAsync($"/{PropertyId}.json");
+        host.Api.JsStatus = HttpStatusCode.OK;
+
         var tag = await httpClientFactory.GetJsEmbedWithSriAsync(PropertyId, baseUrl);
 
         var sri = Bootstrap.ComputeSriHash(await host.Client.GetStringAsync($"/{PropertyId}.js"));
@@ -50,17 +55,18 @@ public class PackageTests
     }
 
     [Theory]
-    [InlineData("text/plain")]
-    [InlineData("application/json")]
-    public async Task Collect_forwards_the_activity_with_the_request_headers_and_ip(string contentType)
+    [InlineData("text/plain", "127.0.0.1", "127.0.0.1")]
+    [InlineData("application/json", "[::1]", "::1")]
+    public async Task Collect_forwards_the_activity_with_the_request_headers_and_ip(string contentType, string clientAddress, string recordedIp)
     {
         await using var host = await StartAsync();
-        var request = new HttpRequestMessage(HttpMethod.Post, $"/{PropertyId}")
+        var request = new HttpRequestMessage(HttpMethod.Post, $"{host.App.Urls.First(url => url.Contains(clientAddress))}/{PropertyId}")
         {
             Content = new StringContent("{\"event\":\"click\",\"request\":{\"headers\":{\"x-sent\":\"1\"}}}", System.Text.Encoding.UTF8, contentType)
         };
         request.Headers.Referrer = new Uri("https://site.test/page");
         request.Headers.Add("X-Custom", "Value");
+        request.Headers.Host = "127.0.0.1";
 
         Assert.Equal(HttpStatusCode.Accepted, (await host.Client.SendAsync(request)).StatusCode);
 
@@ -69,7 +75,7 @@ public class PackageTests
         Assert.Equal(HttpMethod.Post, forwarded.Method);
         Assert.Equal($"/v1/collect?id={AccountId}&pid={PropertyId}", forwarded.RequestUri!.PathAndQuery);
         Assert.Equal("click", activity.Event);
-        Assert.Equal("127.0.0.1", activity.Request.IpAddress);
+        Assert.Equal(recordedIp, activity.Request.IpAddress);
         Assert.Equal("Value", activity.Request.Headers["x-custom"]);
         Assert.DoesNotContain("x-sent", activity.Request.Headers.Keys);
         Assert.DoesNotContain(activity.Request.Headers.Keys, key => key.Equals("referer", StringComparison.OrdinalIgnoreCase));

@@ -67,13 +67,13 @@ public sealed class TelnedexHost : IAsyncDisposable
     {
         App = app;
         Api = api;
-        Client = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
+        Client = new HttpClient { BaseAddress = new Uri(app.Urls.First(url => url.Contains("127.0.0.1"))) };
     }
 
     public static WebApplication Build(TelnedexPackageOptions options, RecordingApi api)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { EnvironmentName = "Production" });
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.WebHost.UseUrls("http://127.0.0.1:0", "http://[::1]:0");
         builder.Logging.ClearProviders();
         builder.AddTelnedex(options);
         builder.Services.AddHttpClient<TelnedexHttpClientService>().ConfigurePrimaryHttpMessageHandler(() => api);
