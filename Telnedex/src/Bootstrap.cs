@@ -9,7 +9,6 @@ using Telnedex.Common.Helpers;
 using Telnedex.Common.Services;
 using Telnedex.Services;
 using Microsoft.AspNetCore.Cors.Infrastructure;
-using DuiDs = Argentini.Duid.Duid;
 
 namespace Telnedex;
 
@@ -112,10 +111,10 @@ public static class Bootstrap
         };
 
         // Invalid ids stop startup here instead of failing on the first request.
-        if (!DuiDs.IsValidString(telnedexOptions.AccountId))
+        if (!Duid.IsValidString(telnedexOptions.AccountId))
             throw new InvalidOperationException("TelnedexPackageOptions.AccountId is not set or is invalid.");
 
-        if (!DuiDs.IsValidString(telnedexOptions.PropertyId))
+        if (!Duid.IsValidString(telnedexOptions.PropertyId))
             throw new InvalidOperationException("TelnedexPackageOptions.PropertyId is not set or is invalid.");
 
         // CORS runs after routing, so the endpoint's RequireCors policy is applied.
